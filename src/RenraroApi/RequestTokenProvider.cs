@@ -82,7 +82,7 @@ public interface IRenraroApiClient
     /// <param name="query">The query parameters.</param>
     /// <param name="cancellationToken">A cancellation token.</param>
     /// <returns>The response content.</returns>
-    Task<string> GetAsync(string relativePath, IEnumerable<KeyValuePair<string, string>> query, CancellationToken cancellationToken);
+    Task<string> GetAsync(string relativePath, IEnumerable<KeyValuePair<string, string?>>? query = null, CancellationToken cancellationToken = default);
 
     /// <summary>Sends a POST request with a JSON body to a Renraro API endpoint.</summary>
     /// <param name="relativePath">The endpoint path relative to the api endpoint.</param>
@@ -96,5 +96,5 @@ public interface IRenraroApiClient
     /// <param name="query">The query parameters.</param>
     /// <param name="maxBytes">The maximum number of bytes to read.</param>
     /// <param name="cancellationToken">A cancellation token.</param>
-    Task<RenraroBinary> GetBytesAsync(string relativePath, IEnumerable<KeyValuePair<string, string>> query, int maxBytes, CancellationToken cancellationToken);
+    Task<RenraroBinary> GetBytesAsync(string relativePath, IEnumerable<KeyValuePair<string, string?>>? query, int maxBytes, CancellationToken cancellationToken = default);
 }

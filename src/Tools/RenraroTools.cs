@@ -160,7 +160,7 @@ public class RenraroTools
             var json = await _client.PostJsonAsync("v1/mcp/query", query, cancellationToken);
             // The caller's index goes to the compactor with the web client URL. The data type map
             // is only passed when the type is known.
-            return QueryResultCompactor.Compact(json, index, localized: languages.Count > 1, includeIds, _options.WebClientUrl, toDataTypes(baseFeature));
+            return QueryResultCompactor.Compact(json, index, multipleLanguagesRequested: languages.Count > 1, includeIds, _options.WebClientUrl, toDataTypes(baseFeature));
         }, FeatureNotFoundHint);
 
     [McpServerTool(Name = "renraro_run_query", Title = "Run a Renraro query", ReadOnly = true, Idempotent = true, OpenWorld = false),
@@ -182,7 +182,7 @@ public class RenraroTools
             var json = await _client.PostJsonAsync("v1/mcp/query", safeQuery, cancellationToken);
             // Index and languages are read back from the checked query, because here they come
             // from the caller's JSON and not from parameters.
-            return QueryResultCompactor.Compact(json, RenraroQuery.GetIndex(safeQuery), localized: RenraroQuery.GetLanguages(safeQuery).Count > 1, includeIds, _options.WebClientUrl, toDataTypes(baseFeature));
+            return QueryResultCompactor.Compact(json, RenraroQuery.GetIndex(safeQuery), multipleLanguagesRequested: RenraroQuery.GetLanguages(safeQuery).Count > 1, includeIds, _options.WebClientUrl, toDataTypes(baseFeature));
         }, FeatureNotFoundHint);
 
     /// <summary>

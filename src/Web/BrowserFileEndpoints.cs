@@ -91,28 +91,7 @@ public static class BrowserFileEndpoints
             body = body[..2000];
         }
 
-        try
-        {
-            using var document = JsonDocument.Parse(body);
-            if (document.RootElement.ValueKind == JsonValueKind.Object)
-            {
-                // The order decides which message wins when several are present.
-                foreach (var property in new[] { "detail", "title", "Message", "message" })
-                {
-                    if (document.RootElement.TryGetProperty(property, out var value)
-                        && value.ValueKind == JsonValueKind.String
-                        && !string.IsNullOrWhiteSpace(value.GetString()))
-                    {
-                        return value.GetString()!;
-                    }
-                }
-            }
-        }
-        catch (JsonException)
-        {
-        }
-
-        return body.Trim();
+        return RenraroApiException.ExtractMessage(body);
     }
 
     private static async Task getFileAsync(HttpContext context, Guid id, string fileName,
