@@ -1,6 +1,7 @@
 // Stand-in for the Renraro API Service, which cannot be had here: a small ASP.NET Core app that
 // answers only the calls the MCP server makes, computed from renraro-data.json beside it. Its
-// tokens are JWTs (HS256) that it signs and checks itself, with the user name as sub.
+// tokens are JWTs (HS256) that it signs and checks itself, with the user name as sub. SignIn.cs
+// holds a plain stand-in for the Renraro sign-in.
 //
 // Settings (command line --Name=value or environment): Data (path of the data file), Version (the
 // Renraro version get-version reports, default 6.2.0) and TokenLifetime (seconds, default 3600).
@@ -18,6 +19,8 @@ var tokens = new Tokens(RandomNumberGenerator.GetBytes(32));
 
 var app = builder.Build();
 var log = app.Logger;
+
+app.MapSignIn(catalog, tokens, tokenLifetime);
 
 app.MapGet("/get-version", () => Results.Json(new Dictionary<string, string> { ["Version"] = version }));
 

@@ -28,35 +28,48 @@ public static class Launch
         }));
 }
 
-/// <summary>The stand-in of the Renraro API Service (stubs/RenraroApiService) on a loopback port.</summary>
-public sealed class ApiStandIn : IAsyncDisposable
+/// <summary>
+/// A program on a loopback port, started from the test's output folder: the stand-in of the Renraro
+/// API Service (stubs/RenraroApiService), or the server itself over HTTP.
+/// </summary>
+public sealed class Service : IAsyncDisposable
 {
-    private readonly System.Diagnostics.Process _process;
+    private System.Diagnostics.Process _process = null!;
+    private readonly string _program;
+    private readonly string _readyPath;
+    private readonly string[] _arguments;
+    private readonly IDictionary<string, string> _environment;
 
     public string BaseUrl { get; }
 
+    /// <summary>What the program wrote, standard output and error.</summary>
     public List<string> Log { get; } = [];
 
-    private readonly string[] _settings;
-
-    private ApiStandIn(string baseUrl, System.Diagnostics.Process process, string[] settings)
+    private Service(string program, string readyPath, string baseUrl, string[] arguments, IDictionary<string, string>? environment)
     {
-        BaseUrl = baseUrl;
-        _process = process;
-        _settings = settings;
+        (_program, _readyPath, BaseUrl, _arguments, _environment) = (program, readyPath, baseUrl, arguments, environment ?? new Dictionary<string, string>());
     }
 
-    /// <summary>Starts the stand-in with the given settings (Version, TokenLifetime) and waits until it answers.</summary>
-    public static Task<ApiStandIn> StartAsync(params string[] settings) => startAsync($"http://127.0.0.1:{Launch.FreePort()}", settings);
+    /// <summary>Starts the stand-in with the given settings (--Version, --TokenLifetime) and waits until it answers.</summary>
+    public static Task<Service> StandInAsync(params string[] settings) =>
+        new Service("RenraroApiService.dll", "/get-version", $"http://127.0.0.1:{Launch.FreePort()}", settings, null).startAsync();
 
-    /// <summary>Stops the stand-in and starts it again at the same address: the tokens it gave out are no longer accepted.</summary>
-    public async Task<ApiStandIn> RestartAsync()
+    /// <summary>Starts the server over HTTP against the stand-in, with its public URL and the given settings.</summary>
+    public static Task<Service> HttpServerAsync(Service api, IDictionary<string, string>? environment = null, params (string Key, string Value)[] settings)
+    {
+        var baseUrl = $"http://127.0.0.1:{Launch.FreePort()}";
+        var arguments = settings.Append(("Renraro:BaseUrl", api.BaseUrl)).Append(("Renraro:PublicUrl", baseUrl)).Select(s => $"--{s.Item1}={s.Item2}").ToArray();
+        return new Service("Renraro.Mcp.dll", "/health", baseUrl, arguments, environment).startAsync();
+    }
+
+    /// <summary>Stops the program and starts it again at the same address: the stand-in then accepts none of the tokens it gave out.</summary>
+    public async Task<Service> RestartAsync()
     {
         await DisposeAsync();
-        return await startAsync(BaseUrl, _settings);
+        return await new Service(_program, _readyPath, BaseUrl, _arguments, _environment).startAsync();
     }
 
-    private static async Task<ApiStandIn> startAsync(string baseUrl, string[] settings)
+    private async Task<Service> startAsync()
     {
         var start = new System.Diagnostics.ProcessStartInfo("dotnet")
         {
@@ -64,28 +77,53 @@ public sealed class ApiStandIn : IAsyncDisposable
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
-        foreach (var argument in new[] { "RenraroApiService.dll", "--urls", baseUrl }.Concat(settings))
+        foreach (var argument in new[] { _program, "--urls", BaseUrl }.Concat(_arguments))
         {
             start.ArgumentList.Add(argument);
         }
 
-        var standIn = new ApiStandIn(baseUrl, System.Diagnostics.Process.Start(start)!, settings);
-        standIn._process.OutputDataReceived += (_, e) => { if (e.Data is not null) lock (standIn.Log) standIn.Log.Add(e.Data); };
-        standIn._process.BeginOutputReadLine();
-        standIn._process.BeginErrorReadLine();
+        foreach (var (name, value) in _environment)
+        {
+            start.Environment[name] = value;
+        }
+
+        _process = System.Diagnostics.Process.Start(start)!;
+        _process.OutputDataReceived += (_, e) => { if (e.Data is not null) lock (Log) Log.Add(e.Data); };
+        _process.ErrorDataReceived += (_, e) => { if (e.Data is not null) lock (Log) Log.Add(e.Data); };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
         using var http = new HttpClient();
         for (var attempt = 0; ; attempt++)
         {
             try
             {
-                await http.GetStringAsync(baseUrl + "/get-version");
-                return standIn;
+                await http.GetStringAsync(BaseUrl + _readyPath);
+                return this;
             }
             catch (HttpRequestException) when (attempt < 100)
             {
                 await Task.Delay(100);
             }
         }
+    }
+
+    /// <summary>Whether a line the program wrote contains all the given parts, waiting a while for it.</summary>
+    public async Task<bool> LoggedAsync(params string[] parts)
+    {
+        for (var attempt = 0; attempt < 100; attempt++)
+        {
+            lock (Log)
+            {
+                if (Log.Any(line => parts.All(line.Contains)))
+                {
+                    return true;
+                }
+            }
+
+            await Task.Delay(100);
+        }
+
+        return false;
     }
 
     /// <summary>A token of the user, from the stand-in's password login.</summary>

@@ -11,13 +11,13 @@ public sealed class SignedInServer : IAsyncLifetime
     public const string Datasheet = "5d0c3f4e-2b7a-4c1e-9f3a-8e6b1d2c4a10";
     public const string Unknown = "00000000-0000-0000-0000-0000000000aa";
 
-    public ApiStandIn Api { get; private set; } = null!;
+    public Service Api { get; private set; } = null!;
     public McpClient Client { get; private set; } = null!;
     public List<string> Log { get; } = [];
 
     public async Task InitializeAsync()
     {
-        Api = await ApiStandIn.StartAsync();
+        Api = await Service.StandInAsync();
         Client = await Launch.StdioAsync(Settings(Api, ("Renraro:Username", "anna"), ("Renraro:Password", "anna-secret"),
             ("Renraro:WebClientUrl", "https://web.example.com"), ("Renraro:MaxItemsPerQuery", "3")), Log);
     }
@@ -28,7 +28,7 @@ public sealed class SignedInServer : IAsyncLifetime
         await Api.DisposeAsync();
     }
 
-    public static Dictionary<string, string> Settings(ApiStandIn api, params (string Key, string Value)[] settings) =>
+    public static Dictionary<string, string> Settings(Service api, params (string Key, string Value)[] settings) =>
         settings.Append((Key: "Renraro:BaseUrl", Value: api.BaseUrl)).ToDictionary(s => s.Key, s => s.Value);
 }
 
