@@ -83,6 +83,11 @@ public static class RenraroSignInProxy
 
   internal static async Task ForwardAsync(HttpContext context, string path, HttpClient client, RenraroOptions options, ILogger logger)
   {
+    if (context.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpMaxRequestBodySizeFeature>() is { IsReadOnly: false } bodySize)
+    {
+      bodySize.MaxRequestBodySize = MaxRequestBodyBytes;
+    }
+
     using var request = CreateRequest(context, path, options);
     // ResponseHeadersRead streams the body through instead of buffering it. A client disconnect
     // cancels the backend call.

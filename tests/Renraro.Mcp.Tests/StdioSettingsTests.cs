@@ -35,6 +35,16 @@ public class StdioSettingsTests
     }
 
     [Fact]
+    public async Task Refuses_an_image_larger_than_the_limit()
+    {
+        await using var api = await Service.StandInAsync();
+        var (text, isError) = await callAsync(api, [("Renraro:Username", "anna"), ("Renraro:Password", "anna-secret"), ("Renraro:MaxImageBytes", "100")],
+            "renraro_view_image", new() { ["imageId"] = SignedInServer.Photo });
+        Assert.True(isError);
+        Assert.Contains("INVALID_REQUEST: The file is larger than 100 bytes.", text);
+    }
+
+    [Fact]
     public async Task Logs_in_again_when_the_token_runs_out_or_is_refused()
     {
         var api = await Service.StandInAsync("--TokenLifetime=1");
