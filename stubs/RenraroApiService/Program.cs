@@ -197,7 +197,8 @@ public class Tokens(byte[] key)
         {
             sub = user,
             iat = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-            exp = DateTimeOffset.UtcNow.Add(lifetime).ToUnixTimeSeconds(),
+            // To the millisecond, so a token of one second lasts one second.
+            exp = DateTimeOffset.UtcNow.Add(lifetime).ToUnixTimeMilliseconds() / 1000.0,
             jti = Guid.NewGuid(),
         }));
         return $"{header}.{payload}.{sign(header + "." + payload)}";
@@ -213,7 +214,7 @@ public class Tokens(byte[] key)
         }
 
         var payload = JsonNode.Parse(Convert.FromBase64String(parts[1].Replace('-', '+').Replace('_', '/').PadRight((parts[1].Length + 3) / 4 * 4, '=')))!;
-        return DateTimeOffset.UtcNow.ToUnixTimeSeconds() < (long)payload["exp"]! ? (string?)payload["sub"] : null;
+        return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0 < (double)payload["exp"]! ? (string?)payload["sub"] : null;
     }
 
     private string sign(string data) => encode(HMACSHA256.HashData(key, Encoding.UTF8.GetBytes(data)));

@@ -100,7 +100,7 @@ public sealed class Service : IAsyncDisposable
                 await http.GetStringAsync(BaseUrl + _readyPath);
                 return this;
             }
-            catch (HttpRequestException) when (attempt < 100)
+            catch (HttpRequestException) when (attempt < 300)
             {
                 await Task.Delay(100);
             }
