@@ -126,8 +126,8 @@ app.MapGet("/v1/mcp/features/{name}/values", (HttpContext context, string name, 
 
 app.MapPost("/v1/mcp/query", async (HttpContext context) =>
 {
-    var body = await JsonNode.ParseAsync(context.Request.Body);
-    return signedIn(context, user => Results.Json(catalog.Query(body, user.DataLanguage)));
+    var body = await new StreamReader(context.Request.Body).ReadToEndAsync();
+    return signedIn(context, user => Results.Json(catalog.Query(JsonNode.Parse(body), user.DataLanguage)));
 });
 
 app.MapGet("/image/{id:guid}/{fileName}", (HttpContext context, Guid id, string? size, string? format) => signedIn(context, _ =>
