@@ -38,10 +38,10 @@ public class RenraroApiClient(HttpClient httpClient, IRenraroTokenProvider token
     public async Task<RenraroBinary> GetBytesAsync(string relativePath, IEnumerable<KeyValuePair<string, string?>>? query, int maxBytes, CancellationToken cancellationToken = default)
     {
         using var response = await sendAsync(() => new HttpRequestMessage(HttpMethod.Get, withQuery(relativePath, query)), HttpCompletionOption.ResponseHeadersRead, cancellationToken);
-        var tooLarge = new RenraroApiException(HttpStatusCode.RequestEntityTooLarge, $"The file is larger than {maxBytes} bytes.");
+        RenraroApiException tooLarge() => new(HttpStatusCode.RequestEntityTooLarge, $"The file is larger than {maxBytes} bytes.");
         if (response.Content.Headers.ContentLength > maxBytes)
         {
-            throw tooLarge;
+            throw tooLarge();
         }
 
         // One byte more than allowed is read, so a body without a length that is too large is told apart.
@@ -54,7 +54,7 @@ public class RenraroApiClient(HttpClient httpClient, IRenraroTokenProvider token
             buffer.Write(chunk, 0, read);
             if (buffer.Length > maxBytes)
             {
-                throw tooLarge;
+                throw tooLarge();
             }
         }
 

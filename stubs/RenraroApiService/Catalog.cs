@@ -38,6 +38,9 @@ public class Catalog
     public Item[] Items { get; init; } = [];
     public StoredFile[] Files { get; init; } = [];
 
+    // A file's size is that of its content, drawn once rather than for every value that names it.
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<Guid, int> _fileSizes = new();
+
     public static Catalog Load(string path) =>
         JsonSerializer.Deserialize<Catalog>(File.ReadAllText(path), JsonSerializerOptions.Web)
         ?? throw new InvalidDataException($"{path} holds no data.");
@@ -69,7 +72,7 @@ public class Catalog
             var value = new JsonObject { ["featureName"] = feature.Name, ["value"] = id.ToString(), ["string"] = file?.FileName };
             if (file is not null)
             {
-                value["fileSize"] = Content(file, null).Data.Length;
+                value["fileSize"] = _fileSizes.GetOrAdd(file.Id, _ => Content(file, null).Data.Length);
                 if (file.IsImage)
                 {
                     value["width"] = file.Width;

@@ -5,6 +5,7 @@
 //
 // Settings (command line --Name=value or environment): Data (path of the data file), Version (the
 // Renraro version get-version reports, default 6.2.0) and TokenLifetime (seconds, default 3600).
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -192,8 +193,8 @@ public class Tokens(byte[] key)
 {
     public string Issue(string user, TimeSpan lifetime)
     {
-        var header = encode(Encoding.UTF8.GetBytes("""{"alg":"HS256","typ":"JWT"}"""));
-        var payload = encode(JsonSerializer.SerializeToUtf8Bytes(new
+        var header = Base64Url.EncodeToString(Encoding.UTF8.GetBytes("""{"alg":"HS256","typ":"JWT"}"""));
+        var payload = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new
         {
             sub = user,
             iat = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
@@ -213,11 +214,9 @@ public class Tokens(byte[] key)
             return null;
         }
 
-        var payload = JsonNode.Parse(Convert.FromBase64String(parts[1].Replace('-', '+').Replace('_', '/').PadRight((parts[1].Length + 3) / 4 * 4, '=')))!;
+        var payload = JsonNode.Parse(Base64Url.DecodeFromChars(parts[1]))!;
         return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0 < (double)payload["exp"]! ? (string?)payload["sub"] : null;
     }
 
-    private string sign(string data) => encode(HMACSHA256.HashData(key, Encoding.UTF8.GetBytes(data)));
-
-    private static string encode(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    private string sign(string data) => Base64Url.EncodeToString(HMACSHA256.HashData(key, Encoding.UTF8.GetBytes(data)));
 }

@@ -3,6 +3,7 @@
 // users of the data file, the authorization code grant with PKCE (S256) and refresh tokens.
 using System.Collections.Concurrent;
 using System.Net;
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -159,7 +160,7 @@ public static class SignIn
     }
 
     private static string challengeOf(string verifier) =>
-        Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
 
-    private static string random() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(24)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    private static string random() => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(24));
 }
