@@ -56,9 +56,10 @@ public class CredentialsTokenProvider(IHttpClientFactory httpClientFactory, IOpt
         await _lock.WaitAsync(cancellationToken);
         try
         {
-            if (_token is not null && timeProvider.GetUtcNow() < _expires)
+            // Read once: Invalidate may clear the field at any moment, as it takes no lock.
+            if (_token is { } token && timeProvider.GetUtcNow() < _expires)
             {
-                return _token;
+                return token;
             }
 
             var response = await requestTokenAsync(cancellationToken);
@@ -67,7 +68,7 @@ public class CredentialsTokenProvider(IHttpClientFactory httpClientFactory, IOpt
             // Example: expires_in 3600 is cached for 55 minutes. A lifetime of 5 minutes or less
             // is kept as is, and zero or negative expires_in gives an entry that is stale at once.
             _expires = timeProvider.GetUtcNow() + (lifetime > ExpiryMargin ? lifetime - ExpiryMargin : lifetime);
-            return _token;
+            return response.AccessToken;
         }
         finally
         {

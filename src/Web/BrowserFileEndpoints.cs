@@ -313,7 +313,8 @@ public static class BrowserFileEndpoints
             ClientId = login.ClientId,
             SessionExpires = now + options.Value.BrowserSessionLifetime,
         });
-        context.Response.Redirect(login.ReturnUrl);
+        // The return URL is a path of this app, so it goes under the path base the app is hosted at.
+        context.Response.Redirect(context.Request.PathBase + login.ReturnUrl);
     }
 
     /// <summary>The browser's sign-in, refreshed when the access token runs out; <c>null</c> when there is none.</summary>

@@ -94,14 +94,14 @@ public class BrowserSessionCookies
         // The expiry is sealed into the payload. Unprotect throws after 15 minutes, and read turns
         // that into null.
         var protector = _loginProtector.ToTimeLimitedDataProtector();
-        // Scoped to /auth, so only the login and callback requests carry it.
-        write(response, LoginCookieName, "/auth",
+        // Scoped to /auth under the path base, so only the login and callback requests carry it.
+        write(response, LoginCookieName, response.HttpContext.Request.PathBase + "/auth",
             protector.Protect(JsonSerializer.Serialize(login), _timeProvider.GetUtcNow() + loginLifetime),
             loginLifetime);
     }
 
     public void DeleteLogin(HttpResponse response) =>
-        response.Cookies.Delete(LoginCookieName, new CookieOptions { Path = "/auth" });
+        response.Cookies.Delete(LoginCookieName, new CookieOptions { Path = response.HttpContext.Request.PathBase + "/auth" });
 
     private T? read<T>(HttpRequest request, string name, IDataProtector protector) where T : class
     {

@@ -100,7 +100,8 @@ public class RenraroOAuthClient
 
         // A missing client_id throws KeyNotFoundException. A JSON null one throws
         // RenraroApiException.
-        var registered = JsonDocument.Parse(json).RootElement;
+        using var document = JsonDocument.Parse(json);
+        var registered = document.RootElement;
         var id = registered.GetProperty("client_id").GetString()
             ?? throw new RenraroApiException(response.StatusCode, "The Renraro sign-in returned no client_id.");
         return _clientIds.GetOrAdd(cacheKey, id);

@@ -32,6 +32,8 @@ public sealed class Browser : IDisposable
 
     public Task<HttpResponseMessage> GetAsync(string url) => _http.GetAsync(url);
 
+    public HttpRequestHeaders Headers => _http.DefaultRequestHeaders;
+
     /// <summary>Follows redirects from the url to the sign-in form, and returns the form's fields.</summary>
     public async Task<Dictionary<string, string>> OpenSignInAsync(string url)
     {
@@ -140,6 +142,19 @@ public class HttpServerTests(HttpServers servers) : IClassFixture<HttpServers>
 
         var unknown = await browser.GetAsync($"{url}/files/{SignedInServer.Unknown}/x.pdf");
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
+    }
+
+    [Fact]
+    public async Task Opens_a_file_link_under_the_path_base_the_server_is_hosted_at()
+    {
+        await using var server = await Service.HttpServerUnderPathBaseAsync(servers.Api);
+        using var browser = new Browser();
+        browser.Headers.Add(Service.PairingTokenHeader, Service.PairingToken);
+        var form = await browser.OpenSignInAsync($"{server.BaseUrl}/files/{SignedInServer.Datasheet}/11581B_datasheet.pdf");
+        var file = await browser.SignInAsync(server.BaseUrl, form, "anna", "anna-secret");
+        Assert.Equal(HttpStatusCode.OK, file.StatusCode);
+        Assert.Equal($"{server.BaseUrl}/files/{SignedInServer.Datasheet}/11581B_datasheet.pdf", file.RequestMessage!.RequestUri!.AbsoluteUri);
+        Assert.StartsWith("%PDF", await file.Content.ReadAsStringAsync());
     }
 
     [Fact]

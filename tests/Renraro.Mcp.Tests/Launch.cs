@@ -62,6 +62,20 @@ public sealed class Service : IAsyncDisposable
         return new Service("Renraro.Mcp.dll", "/health", baseUrl, arguments, environment).startAsync();
     }
 
+    /// <summary>
+    /// Starts the server over HTTP as IIS runs it out of process: under the path base /renraro, answering only
+    /// requests that carry the pairing token in <see cref="PairingTokenHeader"/>.
+    /// </summary>
+    public static Task<Service> HttpServerUnderPathBaseAsync(Service api)
+    {
+        var port = Launch.FreePort();
+        var baseUrl = $"http://127.0.0.1:{port}/renraro";
+        var environment = new Dictionary<string, string> { ["ASPNETCORE_PORT"] = $"{port}", ["ASPNETCORE_APPL_PATH"] = "/renraro", ["ASPNETCORE_TOKEN"] = PairingToken };
+        return new Service("Renraro.Mcp.dll", "/health", baseUrl, [$"--Renraro:BaseUrl={api.BaseUrl}", $"--Renraro:PublicUrl={baseUrl}"], environment).startAsync();
+    }
+
+    public const string PairingTokenHeader = "MS-ASPNETCORE-TOKEN", PairingToken = "renraro-test";
+
     /// <summary>Stops the program and starts it again at the same address: the stand-in then accepts none of the tokens it gave out.</summary>
     public async Task<Service> RestartAsync()
     {
@@ -77,7 +91,7 @@ public sealed class Service : IAsyncDisposable
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
-        foreach (var argument in new[] { _program, "--urls", BaseUrl }.Concat(_arguments))
+        foreach (var argument in new[] { _program, "--urls", new Uri(BaseUrl).GetLeftPart(UriPartial.Authority) }.Concat(_arguments))
         {
             start.ArgumentList.Add(argument);
         }
@@ -93,6 +107,7 @@ public sealed class Service : IAsyncDisposable
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
         using var http = new HttpClient();
+        http.DefaultRequestHeaders.Add(PairingTokenHeader, PairingToken);
         for (var attempt = 0; ; attempt++)
         {
             try
