@@ -95,13 +95,16 @@ public class BrowserSessionCookies
         // that into null.
         var protector = _loginProtector.ToTimeLimitedDataProtector();
         // Scoped to /auth under the path base, so only the login and callback requests carry it.
-        write(response, LoginCookieName, response.HttpContext.Request.PathBase + "/auth",
+        write(response, LoginCookieName, loginCookiePath(response),
             protector.Protect(JsonSerializer.Serialize(login), _timeProvider.GetUtcNow() + loginLifetime),
             loginLifetime);
     }
 
     public void DeleteLogin(HttpResponse response) =>
-        response.Cookies.Delete(LoginCookieName, new CookieOptions { Path = response.HttpContext.Request.PathBase + "/auth" });
+        response.Cookies.Delete(LoginCookieName, new CookieOptions { Path = loginCookiePath(response) });
+
+    /// <summary>/auth under the path base the app is hosted at, the same for writing and deleting.</summary>
+    private static string loginCookiePath(HttpResponse response) => response.HttpContext.Request.PathBase + "/auth";
 
     private T? read<T>(HttpRequest request, string name, IDataProtector protector) where T : class
     {
