@@ -3,9 +3,8 @@ using System.Text.Json.Nodes;
 namespace Renraro.Mcp.RenraroApi;
 
 /// <summary>
-/// Resolves the language parameter of tools that address series, assignments, features,
-/// languages of a habitat or keywords: an explicit value wins, otherwise the user's data
-/// language is fetched from Renraro and remembered.
+/// Resolves the language parameter of the tools that query items: an explicit value wins,
+/// otherwise the user's data language is fetched from Renraro and remembered.
 /// </summary>
 public class DefaultLanguageResolver
 {

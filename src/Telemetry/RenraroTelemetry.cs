@@ -9,7 +9,7 @@ using Serilog.Sinks.OpenTelemetry;
 namespace Renraro.Mcp.Telemetry;
 
 /// <summary>
-/// Wiring of the OpenTelemetry SDK (ops spec §6.2): the MCP SDK's own traces and metrics,
+/// Wiring of the OpenTelemetry SDK: the MCP SDK's own traces and metrics,
 /// process runtime, outgoing HTTP calls to the Renraro API and, in HTTP mode, the ASP.NET
 /// pipeline (traces + http.server.* metrics). Nothing is set up unless telemetry is enabled.
 /// </summary>
@@ -28,7 +28,7 @@ public static class RenraroTelemetry
     {
         if (!options.Enabled) return; // no SDK initialization at all without the opt-in
 
-        // the console exporter only makes sense in HTTP mode (ops spec §6.4); over stdio it
+        // the console exporter only makes sense in HTTP mode; over stdio it
         // would write into the JSON-RPC stream
         var useConsole = options.ConsoleEnabled && httpMode;
 

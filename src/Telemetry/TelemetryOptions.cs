@@ -3,7 +3,7 @@ using Microsoft.Extensions.Configuration;
 namespace Renraro.Mcp.Telemetry;
 
 /// <summary>
-/// OpenTelemetry settings (ops spec §6.2/§6.3). Everything is optional and
+/// OpenTelemetry settings. Everything is optional and
 /// opt-in: without the master switch the service stays standalone — no SDK
 /// initialization, no observer pipeline, no network access.
 /// </summary>

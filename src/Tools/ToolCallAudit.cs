@@ -9,7 +9,7 @@ using Renraro.Mcp.RenraroApi;
 namespace Renraro.Mcp.Tools;
 
 /// <summary>
-/// Accountability (security spec §3.3): each tool call logs who did what, with which argument
+/// Accountability: each tool call logs who did what, with which argument
 /// names and how it ended. Argument values are not logged, as they may contain personal data.
 /// </summary>
 public static class ToolCallAudit
@@ -66,7 +66,7 @@ public static class ToolCallAudit
         }
         catch (McpException)
         {
-            // nicht gemappte SDK-Fehler sind bereits gutartig, ihre Meldung ist gesetzt
+            // SDK errors that were not mapped are already benign; their message is set
             outcome = "tool_error";
             throw;
         }

@@ -6,9 +6,9 @@ using Renraro.Mcp.RenraroApi;
 namespace Renraro.Mcp.Tools;
 
 /// <summary>
-/// Converts failures into benign MCP tool errors with an explicit code and a named next step
-/// (MCP spec §3.4): the message becomes the content of an error result, so that a not-found
-/// series is no longer a transport fault and the AI client can react usefully.
+/// Converts failures into benign MCP tool errors with an explicit code and a named next step:
+/// the message becomes the content of an error result, so that a not-found
+/// feature is no longer a transport fault and the AI client can react usefully.
 /// </summary>
 public static class ToolErrors
 {
