@@ -177,7 +177,7 @@ public static class QueryResultCompactor
         var sourceValues = getProperty(item, "Values") as JsonArray ?? [];
         // A non-string value uses its JSON text, so a number 4711 becomes "4711".
         var value = sourceValues.OfType<JsonObject>()
-            .Where(v => string.Equals(getString(v, "featureName"), "Value", StringComparison.OrdinalIgnoreCase))
+            .Where(v => string.Equals(getString(v, "featureName"), RenraroQuery.BaseValueFeature, StringComparison.OrdinalIgnoreCase))
             .Select(v => (getProperty(v, "value") as JsonValue) is { } jsonValue ?
                 jsonValue.TryGetValue(out string? text) ? text : jsonValue.ToJsonString() :
                 null)

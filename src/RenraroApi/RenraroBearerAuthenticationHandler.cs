@@ -2,6 +2,7 @@ namespace Renraro.Mcp.RenraroApi;
 
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.Extensions.Options;
+using Renraro.Mcp.Tools;
 using System.Security.Claims;
 using System.Text.Encodings.Web;
 
@@ -45,7 +46,7 @@ public class RenraroBearerAuthenticationHandler : AuthenticationHandler<Authenti
         // key, so those clients count and get blocked together.
         string clientIp = Context.Connection.RemoteIpAddress?.ToString() ?? "unknown";
         ILogger audit = Context.RequestServices.GetRequiredService<ILoggerFactory>()
-            .CreateLogger("Renraro.Mcp.Audit");
+            .CreateLogger(ToolCallAudit.CategoryName);
         // The block is checked before validation, so a blocked client causes no call to the
         // Renraro validator.
         if (_failedTokens.IsBlocked(clientIp))

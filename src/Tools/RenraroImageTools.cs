@@ -89,7 +89,7 @@ public class RenraroImageTools(IRenraroApiClient client, RenraroLinks links, IOp
 
         // NotFound gets its own hint before the generic mapping.
         if (exception is RenraroApiException { StatusCode: System.Net.HttpStatusCode.NotFound })
-            return ToolErrors.Create("NOT_FOUND", "The image was not found in Renraro.", "Check that the id is the GUID of an Image value from a query result.");
+            return ToolErrors.Create(ToolErrors.NotFound, "The image was not found in Renraro.", "Check that the id is the GUID of an Image value from a query result.");
 
         // Can return null, in which case the exception propagates unchanged.
         return ToolErrors.From(exception, cancellationToken);

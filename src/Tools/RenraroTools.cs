@@ -157,7 +157,7 @@ public class RenraroTools
             // This must run before replaceBaseValueClauses, which needs the data type it finds.
             var baseFeature = await getBaseFeatureAsync(query, cancellationToken);
             query = replaceBaseValueClauses(query, baseFeature);
-            var json = await _client.PostJsonAsync("v1/mcp/query", query, cancellationToken);
+            var json = await _client.PostJsonAsync(RenraroQuery.QueryPath, query, cancellationToken);
             // The caller's index goes to the compactor with the web client URL. The data type map
             // is only passed when the type is known.
             return QueryResultCompactor.Compact(json, index, multipleLanguagesRequested: languages.Count > 1, includeIds, _options.WebClientUrl, toDataTypes(baseFeature));
@@ -179,7 +179,7 @@ public class RenraroTools
             var safeQuery = RenraroQuery.EnsureReadOnlySelect(query, _options.MaxItemsPerQuery, language);
             var baseFeature = await getBaseFeatureAsync(safeQuery, cancellationToken);
             safeQuery = replaceBaseValueClauses(safeQuery, baseFeature);
-            var json = await _client.PostJsonAsync("v1/mcp/query", safeQuery, cancellationToken);
+            var json = await _client.PostJsonAsync(RenraroQuery.QueryPath, safeQuery, cancellationToken);
             // Index and languages are read back from the checked query, because here they come
             // from the caller's JSON and not from parameters.
             return QueryResultCompactor.Compact(json, RenraroQuery.GetIndex(safeQuery), multipleLanguagesRequested: RenraroQuery.GetLanguages(safeQuery).Count > 1, includeIds, _options.WebClientUrl, toDataTypes(baseFeature));

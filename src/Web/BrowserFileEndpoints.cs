@@ -128,7 +128,7 @@ public static class BrowserFileEndpoints
             return;
         }
 
-        var client = httpClientFactory.CreateClient("RenraroToken");
+        var client = httpClientFactory.CreateClient(CredentialsTokenProvider.HttpClientName);
         HttpResponseMessage? response = null;
         try
         {

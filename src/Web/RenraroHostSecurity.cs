@@ -1,6 +1,7 @@
 using System.Net;
 using Microsoft.AspNetCore.Builder;
 using Renraro.Mcp.RenraroApi;
+using Renraro.Mcp.Tools;
 
 namespace Renraro.Mcp.Web;
 
@@ -118,7 +119,7 @@ public static class RenraroHostSecurity
           (origins.Count != 1 || !IsOriginAllowed(origins.ToString(), allowedOrigins, allowLoopback)))
       {
         context.RequestServices.GetRequiredService<ILoggerFactory>()
-          .CreateLogger("Renraro.Mcp.Audit")
+          .CreateLogger(ToolCallAudit.CategoryName)
           .LogWarning("Request rejected: origin {Origin} is not allowed, from {ClientIp}", origins.ToString(), context.Connection.RemoteIpAddress);
         // Rejected with an empty 403 body, and the rest of the pipeline does not run.
         context.Response.StatusCode = StatusCodes.Status403Forbidden;

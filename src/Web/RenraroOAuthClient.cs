@@ -152,5 +152,5 @@ public class RenraroOAuthClient
         return string.IsNullOrEmpty(tokens?.AccessToken) ? null : tokens;
     }
 
-    private HttpClient client() => _httpClientFactory.CreateClient("RenraroToken");
+    private HttpClient client() => _httpClientFactory.CreateClient(CredentialsTokenProvider.HttpClientName);
 }

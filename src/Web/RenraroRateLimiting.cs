@@ -3,6 +3,7 @@ using System.Text;
 using System.Threading.RateLimiting;
 using Microsoft.AspNetCore.RateLimiting;
 using Renraro.Mcp.RenraroApi;
+using Renraro.Mcp.Tools;
 
 namespace Renraro.Mcp.Web;
 
@@ -30,7 +31,7 @@ public static class RenraroRateLimiting
           : 6;
         context.HttpContext.Response.Headers.RetryAfter = Math.Max(1, retryAfterSeconds).ToString();
         context.HttpContext.RequestServices.GetRequiredService<ILoggerFactory>()
-          .CreateLogger("Renraro.Mcp.Audit")
+          .CreateLogger(ToolCallAudit.CategoryName)
           .LogWarning("Request rejected: rate limit reached for {Path} from {ClientIp}", context.HttpContext.Request.Path, context.HttpContext.Connection.RemoteIpAddress);
         await context.HttpContext.Response.WriteAsync("Too many requests. Wait a moment and try again.", cancellationToken);
       };
