@@ -1,22 +1,12 @@
-using System.Net.Http.Json;
 using System.Reflection;
-using System.Text.Json;
 
 using Microsoft.AspNetCore.DataProtection;
-using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.HostFiltering;
-using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Options;
 
 using ModelContextProtocol.AspNetCore;
 using ModelContextProtocol.AspNetCore.Authentication;
 using ModelContextProtocol.Extensions.Apps;
-
-using OpenTelemetry;
-using OpenTelemetry.Logs;
-using OpenTelemetry.Metrics;
-using OpenTelemetry.Resources;
-using OpenTelemetry.Trace;
 
 using Renraro.Mcp.RenraroApi;
 using Renraro.Mcp.Telemetry;

@@ -1,5 +1,3 @@
-using Microsoft.Extensions.Configuration;
-
 namespace Renraro.Mcp.Telemetry;
 
 /// <summary>

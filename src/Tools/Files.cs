@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Text.Json.Nodes;
 using ModelContextProtocol;
 using ModelContextProtocol.Server;
-using Microsoft.Net.Http.Headers;
 using Renraro.Mcp.Web;
 
 namespace Renraro.Mcp.Tools;

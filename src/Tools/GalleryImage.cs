@@ -1,8 +1,4 @@
 using System.ComponentModel;
-using ModelContextProtocol;
-using ModelContextProtocol.Server;
-using Renraro.Mcp.RenraroApi;
-using Microsoft.Extensions.Options;
 
 namespace Renraro.Mcp.Tools;
 

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.Net.Http;
 using ModelContextProtocol.Server;
 using Renraro.Mcp.RenraroApi;
 

@@ -1,5 +1,4 @@
 using System.Net;
-using Microsoft.AspNetCore.Builder;
 using Renraro.Mcp.RenraroApi;
 using Renraro.Mcp.Tools;
 

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.RateLimiting;
-using Microsoft.AspNetCore.RateLimiting;
 using Renraro.Mcp.RenraroApi;
 using Renraro.Mcp.Tools;
 

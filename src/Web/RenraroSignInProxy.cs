@@ -1,9 +1,3 @@
-using ModelContextProtocol;
-using ModelContextProtocol.Server;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.RateLimiting;
-using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Options;
 using Microsoft.Net.Http.Headers;
 using Renraro.Mcp.RenraroApi;

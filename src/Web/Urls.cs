@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Http;
 using Renraro.Mcp.RenraroApi;
 
 namespace Renraro.Mcp.Web;
