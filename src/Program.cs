@@ -42,7 +42,7 @@ public class Program
     private static async Task runStdioAsync(string[] args)
     {
         var builder = Host.CreateApplicationBuilder(args);
-        var telemetry = TelemetryOptions.Load(builder.Configuration, null);
+        var telemetry = TelemetryOptions.Load(builder.Configuration);
         // In stdio mode, standard output carries the MCP protocol, so any log line written there
         // would corrupt the message stream.
         addSerilog(builder.Services, builder.Configuration, telemetry, consoleToStandardError: true);
@@ -65,7 +65,7 @@ public class Program
     private static async Task runHttpAsync(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
-        var telemetry = TelemetryOptions.Load(builder.Configuration, null);
+        var telemetry = TelemetryOptions.Load(builder.Configuration);
         addSerilog(builder.Services, builder.Configuration, telemetry, consoleToStandardError: false);
         RenraroTelemetry.AddRenraroTelemetry(builder.Services, telemetry, getVersion(), true);
         addRenraroApi(builder.Services, builder.Configuration);

@@ -35,7 +35,7 @@ public static class QueryResultCompactor
         // True when the values carry at least two languages, compared in any case. "de" and "DE"
         // count as one, "de" and "en" as two.
         var languages = sourceItems
-            .SelectMany(item => (getProperty(item as JsonObject, "Values") as JsonArray ?? []))
+            .SelectMany(item => getProperty(item as JsonObject, "Values") as JsonArray ?? [])
             .Select(value => getString(value as JsonObject, "language"))
             .Where(language => !string.IsNullOrEmpty(language))
             .Distinct(StringComparer.OrdinalIgnoreCase)
@@ -178,7 +178,7 @@ public static class QueryResultCompactor
         // A non-string value uses its JSON text, so a number 4711 becomes "4711".
         var value = sourceValues.OfType<JsonObject>()
             .Where(v => string.Equals(getString(v, "featureName"), RenraroQuery.BaseValueFeature, StringComparison.OrdinalIgnoreCase))
-            .Select(v => (getProperty(v, "value") as JsonValue) is { } jsonValue ?
+            .Select(v => getProperty(v, "value") as JsonValue is { } jsonValue ?
                 jsonValue.TryGetValue(out string? text) ? text : jsonValue.ToJsonString() :
                 null)
             .FirstOrDefault(v => !string.IsNullOrEmpty(v));

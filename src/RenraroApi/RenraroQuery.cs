@@ -173,7 +173,7 @@ public static class RenraroQuery
         JsonArray jsonFeatures = [];
         // Blank names are skipped, and duplicates are dropped ignoring case, keeping the first
         // spelling.
-        foreach (string feature in (features ?? []).Where(f => !string.IsNullOrWhiteSpace(f)).Distinct(StringComparer.OrdinalIgnoreCase))
+        foreach (string feature in features.Where(f => !string.IsNullOrWhiteSpace(f)).Distinct(StringComparer.OrdinalIgnoreCase))
         {
             jsonFeatures.Add(new JsonObject { ["id"] = feature.Trim() });
         }
@@ -201,7 +201,7 @@ public static class RenraroQuery
         };
 
         JsonArray whereClauses = [];
-        foreach (QueryCondition condition in conditions ?? [])
+        foreach (QueryCondition condition in conditions)
         {
             whereClauses.Add(new JsonObject { ["Clause"] = createClause(condition) });
         }
@@ -363,7 +363,7 @@ public static class RenraroQuery
     /// Only clauses below Query.Where are found. Clauses under Having are not.
     /// </summary>
     private static IEnumerable<JsonObject> getBaseValueClauses(JsonObject? root)
-        => getClauses(getProperty((getProperty(root, "Query") as JsonObject), "Where"))
+        => getClauses(getProperty(getProperty(root, "Query") as JsonObject, "Where"))
             .Where(clause =>
                 getProperty(clause, "id") is JsonValue value && value.TryGetValue<string>(out string? id)
                     && string.Equals(id?.Trim(), BaseValueFeature, StringComparison.OrdinalIgnoreCase));

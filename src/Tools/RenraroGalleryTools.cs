@@ -53,9 +53,9 @@ public class RenraroGalleryTools(IRenraroApiClient client, RenraroLinks links, I
     [McpServerTool(Name = "renraro_show_images", Title = "Show Renraro images", ReadOnly = true, Idempotent = true, OpenWorld = false)]
     [McpAppUi(ResourceUri = GalleryUri)]
     [Description(
-        $"Shows Renraro images to the user as a gallery in the chat, with a caption under each image. " +
-        $"Use it when the user wants to see images (e.g. 'show me the product photos'). " +
-        $"Pass the id and fileName of Image values from renraro_find_items or renraro_run_query, and a caption. " +
+        "Shows Renraro images to the user as a gallery in the chat, with a caption under each image. " +
+        "Use it when the user wants to see images (e.g. 'show me the product photos'). " +
+        "Pass the id and fileName of Image values from renraro_find_items or renraro_run_query, and a caption. " +
         "At most 12 images per call. You do not see the images yourself: use renraro_view_image to look at an image.")]
     public async Task<CallToolResult> ShowImages(
         [Description("The images to show, in the order to show them")] GalleryImage[] images,

@@ -41,7 +41,7 @@ public static class BrowserFileEndpoints
     public static string GetMediaPath(Guid id, string fileName, string? size)
     {
         // A size that does not parse falls back to the whole file rather than failing.
-        if (size is not null && Tools.GalleryImageSize.TryParseParameter(size, out var galleryImageSize))
+        if (size is not null && GalleryImageSize.TryParseParameter(size, out var galleryImageSize))
         {
             return RenraroImages.GetMediaPath(id, fileName) + "?size=" + galleryImageSize.ToParameter() + "&format=web";
         }
@@ -55,12 +55,12 @@ public static class BrowserFileEndpoints
     /// </summary>
     public static IReadOnlyList<string> GetMediaPaths(Guid id, string fileName, string? size)
     {
-        if (size is not null && Tools.GalleryImageSize.TryParseParameter(size, out var galleryImageSize))
+        if (size is not null && GalleryImageSize.TryParseParameter(size, out var galleryImageSize))
         {
             return [RenraroImages.GetMediaPath(id, fileName) + "?size=" + galleryImageSize.ToParameter() + "&format=web"];
         }
 
-        return [RenraroFiles.GetFilePath(id, fileName), Tools.RenraroImages.GetMediaPath(id, fileName)];
+        return [RenraroFiles.GetFilePath(id, fileName), RenraroImages.GetMediaPath(id, fileName)];
     }
 
     /// <summary>
