@@ -218,7 +218,7 @@ public class GalleryTile
 public readonly record struct GalleryImageSize(int Width, int Height)
 {
     /// <summary>The smallest size Renraro serves - its <c>MinPreviewSize</c>.</summary>
-    public const int Min = 64;
+    public const int Min = RenraroImages.MinPreviewSize;
 
     /// <summary>A size clamped onto the tile range - <paramref name="height"/> defaults to the width.</summary>
     public static GalleryImageSize Create(int width, int? height)
